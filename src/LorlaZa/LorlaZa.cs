@@ -138,6 +138,7 @@ namespace LorlaZa
         {
             this.components = new System.ComponentModel.Container();
             this.ServiceName = "Service1";
+            this.CanPauseAndContinue = true;
         }
 
         #endregion

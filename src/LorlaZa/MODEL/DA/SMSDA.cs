@@ -366,7 +366,11 @@ namespace LorlaZa.MODEL.DA
         {
 
             m_SoftwareSettingDA = new SoftwareSettingDA();
-            var URL = "https://edge.ippanel.com/v1/api";
+            var URL = m_SoftwareSettingDA.GetStringByName("IpPanelURL");
+            if (string.IsNullOrEmpty(URL))
+            {
+                URL = "https://edge.ippanel.com/v1/api";
+            }
             var ShomarehFerestandeh = m_SoftwareSettingDA.GetStringByName("ShomarehFerestandeh");
             if (string.IsNullOrEmpty(ShomarehFerestandeh))
             {
