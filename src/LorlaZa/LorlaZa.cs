@@ -84,15 +84,23 @@ namespace LorlaZa
 
         private void DoWork()
         {
-            SendSMS_TimerByMinute = ConfigurationManager.AppSettings["SMSTimerByMinute"];
-            SendSMS_Timer = new System.Timers.Timer();
-            SendSMS_Timer.Interval = Convert.ToDouble(SendSMS_TimerByMinute.Trim()) * 60000;
-            SendSMS_Timer.AutoReset = true;
-            SendSMS_Timer.Enabled = true;
-            SendSMS_Timer.Start();
-            SendSMS_Timer.Elapsed += SendSMS_Elapsed;
-            WriteEventToMyLog(MySource, $"SendSMS has Started! Refresh any {SendSMS_TimerByMinute} minute",
-               EventLogEntryType.Information);
+            try
+            {
+                SendSMS_TimerByMinute = ConfigurationManager.AppSettings["SMSTimerByMinute"];
+                SendSMS_Timer = new System.Timers.Timer();
+                SendSMS_Timer.Interval = Convert.ToDouble(SendSMS_TimerByMinute.Trim()) * 60000;
+                SendSMS_Timer.AutoReset = true;
+                SendSMS_Timer.Enabled = true;
+                SendSMS_Timer.Start();
+                SendSMS_Timer.Elapsed += SendSMS_Elapsed;
+                WriteEventToMyLog(MySource, $"SendSMS has Started! Refresh any {SendSMS_TimerByMinute} minute",
+                   EventLogEntryType.Information);
+            }
+            catch (Exception ex)
+            {
+                EventLog.WriteEntry(ex.Message, EventLogEntryType.Error);
+                WriteEventToMyLog(MySource, "WelvevikSMSService has Stopped!" + ex.Message, EventLogEntryType.Error);
+            }
         }
 
         protected override void OnStop()

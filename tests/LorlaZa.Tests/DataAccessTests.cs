@@ -47,6 +47,7 @@ namespace LorlaZa.Tests
 
             settings.UpdateDecimal("TestStored", 7.25m);
             Assert.Equal(7.25m, settings.GetDecimalByName("TestStored"));
+            StandIns.RefusingUpdates("Setup1", () => Assert.Throws<System.Data.SqlClient.SqlException>(() => settings.UpdateDecimal("TestStored", 1m)));
         }
     }
 }

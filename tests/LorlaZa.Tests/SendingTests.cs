@@ -40,17 +40,39 @@ namespace LorlaZa.Tests
             Queue("09120000001", "جلسه فردا", true);
             Queue("09120000002", "جلسه فردا", true);
             Queue("09120000003", "سلام", false);
+            Queue("09120000011", "تخفیف", true);
             var sms = new SMSDA();
 
             sms.mySendSMSWith_ARMANKAVOSH();
             Assert.Equal(" پیامک ارسال شد  StatusCode=0", ReturnCode("09120000002"));
+            Assert.Equal(" پیامک ارسال شد  StatusCode=0", ReturnCode("09120000011"));
             Assert.Equal(DBNull.Value, ReturnCode("09120000003"));
             Assert.Contains("\"Receivers\":[\"989120000001\",\"989120000002\"]", StandIns.Outbox());
+            Assert.Contains("\"Receivers\":[\"989120000011\"],\"Text\":\"تخفیف", StandIns.Outbox());
 
             sms.mySendSMSWith_ARMANKAVOSH();
             Assert.Equal("به شماره 989120000003 پیامک ارسال شد  StatusCode=0", ReturnCode("09120000003"));
-            Assert.Equal(3L, StandIns.Sql("SELECT count(*) FROM dbo.SMSCenter WHERE SendSMS = 1 AND SendTime LIKE '__:__:__'"));
+            Assert.Equal(4L, StandIns.Sql("SELECT count(*) FROM dbo.SMSCenter WHERE SendSMS = 1 AND SendTime LIKE '__:__:__'"));
             Assert.Equal(DateTime.Today, StandIns.Sql("SELECT SendDate FROM dbo.SMSCenter WHERE Number = '09120000001'"));
+        }
+
+        [Fact]
+        public void KeepsTheGroupQueueMovingWhenTheGatewayOrTheDatabaseFails()
+        {
+            UseArmanKavosh(StandIns.Serial);
+            StandIns.Setting("SMSWebsiteURL", "127.0.0.2"); // no gateway answers there
+            Queue("09120000012", "سلام", true);
+            new SMSDA().mySendSMSWith_ARMANKAVOSH();
+            Assert.StartsWith(" پیامک ارسال نشد  ERROR : ", (string)ReturnCode("09120000012"));
+
+            UseArmanKavosh(StandIns.Serial);
+            Queue("09120000013", "سلام", true);
+            StandIns.RefusingUpdates("SMSCenter", () =>
+            {
+                var run = Task.Run(() => new SMSDA().mySendSMSWith_ARMANKAVOSH());
+                Assert.IsType<System.Data.SqlClient.SqlException>(Assert.Throws<AggregateException>(() => run.Wait(20000)).InnerException);
+            });
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(StandIns.Outbox(), "989120000013"));
         }
 
         [Fact]

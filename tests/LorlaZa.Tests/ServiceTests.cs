@@ -19,23 +19,30 @@ namespace LorlaZa.Tests
 
         static void Signal(string signal, string lockFile) => Process.Start("kill", $"-{signal} {File.ReadAllText(lockFile).Trim()}").WaitForExit();
 
-        [Fact]
-        public void RunsUnderMonoServiceSendingOnEachTick()
+        // Starts a copy of LorlaZa.exe under mono-service with the timer setting given; returns its lock file.
+        static string Start(string minutes, out string eventLog)
         {
-            SendingTests.UseArmanKavosh(StandIns.Serial);
-            SendingTests.Queue("09120000010", "سلام", false);
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             var dir = Path.Combine(Path.GetTempPath(), "LorlaZa-" + Guid.NewGuid());
             Directory.CreateDirectory(dir);
             foreach (var file in Directory.GetFiles(bin, "*.dll").Append(Path.Combine(bin, "LorlaZa.exe")))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(dir, "LorlaZa.exe.config"),
-                File.ReadAllText(Path.Combine(bin, "LorlaZa.exe.config")).Replace("\"SMSTimerByMinute\" value=\"1\"", "\"SMSTimerByMinute\" value=\"0.05\""));
+                File.ReadAllText(Path.Combine(bin, "LorlaZa.exe.config")).Replace("\"SMSTimerByMinute\" value=\"1\"", $"\"SMSTimerByMinute\" value=\"{minutes}\""));
             var lockFile = Path.Combine(dir, "LorlaZa.lock");
-            var eventLog = Path.Combine(dir, "eventlog");
+            eventLog = Path.Combine(dir, "eventlog");
             var start = new ProcessStartInfo("mono-service", $"-l:{lockFile} -d:{dir} LorlaZa.exe") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + eventLog;
             Process.Start(start).WaitForExit();
+            return lockFile;
+        }
+
+        [Fact]
+        public void RunsUnderMonoServiceSendingOnEachTick()
+        {
+            SendingTests.UseArmanKavosh(StandIns.Serial);
+            SendingTests.Queue("09120000010", "سلام", false);
+            var lockFile = Start("0.05", out var eventLog);
             try
             {
                 SendingTests.WaitUntilSent(1);
@@ -52,6 +59,21 @@ namespace LorlaZa.Tests
                 Signal("TERM", lockFile);
             }
             Assert.True(Logged(eventLog, "WelvevikSMSService has Stopped!"));
+        }
+
+        [Fact]
+        public void LogsATimerSettingThatIsNoNumberAndKeepsRunning()
+        {
+            var lockFile = Start("abc", out var eventLog);
+            try
+            {
+                Assert.True(Logged(eventLog, "WelvevikSMSService has Stopped!Input string was not in a correct format."));
+                Assert.False(Process.GetProcessById(int.Parse(File.ReadAllText(lockFile).Trim())).HasExited);
+            }
+            finally
+            {
+                Signal("TERM", lockFile);
+            }
         }
 
         [Fact]

@@ -32,6 +32,14 @@ namespace LorlaZa.Tests
             Sql($"INSERT INTO dbo.Setup1 (Name, StringValue) VALUES ('{name}', '{value}')");
         }
 
+        // Runs the action while the database refuses every update of the table.
+        public static void RefusingUpdates(string table, Action action)
+        {
+            Sql($"CREATE TRIGGER TestRefuse BEFORE UPDATE ON {table} BEGIN SELECT RAISE(ABORT, 'refused'); END");
+            try { action(); }
+            finally { Sql("DROP TRIGGER TestRefuse"); }
+        }
+
         // Encrypts the way EncryptionDA.Decrypt reads.
         public static string Encrypt(string text, string password)
         {

@@ -233,7 +233,7 @@ namespace LorlaZa.MODEL.DA
                     catch (Exception ex)
                     {
                         myerror = ex.Message;
-
+                        throw;
                     }
                 }
 
@@ -248,6 +248,10 @@ namespace LorlaZa.MODEL.DA
             stbSMSID.Append("(");
             for (int k = 0; k < myList.Count; k++)
             {
+                if (myList[k].Message != myList[0].Message)
+                {
+                    continue; // a batch carries one text; the other rows go in a later batch
+                }
                 if (myList[k].Number.Length > 0)
                 {
                     string numberSTR = myList[k].Number;
@@ -273,18 +277,28 @@ namespace LorlaZa.MODEL.DA
 
             LorlaZa.WriteEventToMyLog(LorlaZa.MySource, "Result:" + resultSTR, EventLogEntryType.Information);
             SMSDA.ResponseMessage myResponseMessage = new ResponseMessage();
-            JObject myObj = JObject.Parse(resultSTR);
-            JToken myValus1 = myObj["BatchId"];
-            JToken myValus2 = myObj["IsSuccessful"];
-            JToken myValus3 = myObj["StatusCode"];
-            JToken myValus4 = myObj["Message"];
-
-            if (myValus1 != null)
+            try
             {
-                myResponseMessage.BatchId = (Guid)myValus1;
+                JObject myObj = JObject.Parse(resultSTR);
+                JToken myValus1 = myObj["BatchId"];
+                JToken myValus2 = myObj["IsSuccessful"];
+                JToken myValus3 = myObj["StatusCode"];
+                JToken myValus4 = myObj["Message"];
+
+                if (myValus1 != null)
+                {
+                    myResponseMessage.BatchId = (Guid)myValus1;
+                }
+                myResponseMessage.IsSuccessful = Convert.ToBoolean(myValus2.ToString());
+                myResponseMessage.StatusCode = Convert.ToInt32(myValus3.ToString());
             }
-            myResponseMessage.IsSuccessful = Convert.ToBoolean(myValus2.ToString());
-            myResponseMessage.StatusCode = Convert.ToInt32(myValus3.ToString());
+            catch (Exception ex)
+            {
+                resultSTR = " پیامک ارسال نشد  ERROR : " + ex.Message;
+                LorlaZa.WriteEventToMyLog(LorlaZa.MySource, resultSTR, EventLogEntryType.FailureAudit);
+                UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, (DateTime)m_CommonDA.ShamsiToMiladi(m_CommonDA.MiladiToShamsi(DateTime.Now)), m_CommonDA.CurrentTimeLong(), resultSTR, true);
+                return;
+            }
 
             string strreturn = "";
             string NowDateSTR;

@@ -197,7 +197,7 @@ namespace LorlaZa.MODEL.DA
                     }
                     catch ( Exception ex)
                     {
-                        
+                        throw;
                     }
                 }
             }
