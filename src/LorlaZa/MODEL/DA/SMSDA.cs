@@ -296,14 +296,14 @@ namespace LorlaZa.MODEL.DA
             {
                 resultSTR = " پیامک ارسال نشد  ERROR : " + ex.Message;
                 LorlaZa.WriteEventToMyLog(LorlaZa.MySource, resultSTR, EventLogEntryType.FailureAudit);
-                UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, (DateTime)m_CommonDA.ShamsiToMiladi(m_CommonDA.MiladiToShamsi(DateTime.Now)), m_CommonDA.CurrentTimeLong(), resultSTR, true);
+                UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, m_CommonDA.ShamsiToMiladi(m_CommonDA.MiladiToShamsi(DateTime.Now)), m_CommonDA.CurrentTimeLong(), resultSTR, true);
                 return;
             }
 
             string strreturn = "";
             string NowDateSTR;
             NowDateSTR = m_CommonDA.MiladiToShamsi(DateTime.Now);
-            DateTime? _NowDate = m_CommonDA.ShamsiToMiladi(NowDateSTR);
+            DateTime _NowDate = m_CommonDA.ShamsiToMiladi(NowDateSTR);
             String _NowTime = m_CommonDA.CurrentTimeLong();
             switch (myResponseMessage.StatusCode)
             {
@@ -316,7 +316,7 @@ namespace LorlaZa.MODEL.DA
                             strreturn = strreturn.Substring(0, 500);
                         }
                         LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.SuccessAudit);
-                        UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, (DateTime)_NowDate, _NowTime, strreturn, true);
+                        UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, _NowDate, _NowTime, strreturn, true);
                     }
                     else
                     {
@@ -327,7 +327,7 @@ namespace LorlaZa.MODEL.DA
                             strreturn = strreturn.Substring(0, 500);
                         }
                         LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.Error);
-                        UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, (DateTime)_NowDate, _NowTime, strreturn, true);
+                        UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, _NowDate, _NowTime, strreturn, true);
                     }
                     return;
                 case 1:
@@ -370,7 +370,7 @@ namespace LorlaZa.MODEL.DA
             }
             strreturn = "پیامک ارسال نشد . " + strreturn;
             LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.Error);
-            UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, (DateTime)_NowDate, _NowTime, strreturn, true);
+            UpdateSendDateTimeOfSMSGroupSending(SMSID_ListSTR, _NowDate, _NowTime, strreturn, true);
 
         }
 
@@ -417,7 +417,7 @@ namespace LorlaZa.MODEL.DA
             }
             string NowDateSTR;
             NowDateSTR = m_CommonDA.MiladiToShamsi(DateTime.Now);
-            DateTime? _NowDate = m_CommonDA.ShamsiToMiladi(NowDateSTR);
+            DateTime _NowDate = m_CommonDA.ShamsiToMiladi(NowDateSTR);
             String _NowTime = m_CommonDA.CurrentTimeLong();
             string strreturn = "";
             string[] NumberList = new string[myList.Count];
@@ -442,7 +442,7 @@ namespace LorlaZa.MODEL.DA
                         {
                             strreturn = strreturn.Substring(0, 500);
                         }
-                        UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                        UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
                     }
                     else
                     {
@@ -452,7 +452,7 @@ namespace LorlaZa.MODEL.DA
                         {
                             strreturn = strreturn.Substring(0, 500);
                         }
-                        UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                        UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
                     }
 
                 }
@@ -464,7 +464,7 @@ namespace LorlaZa.MODEL.DA
                     {
                         strreturn = strreturn.Substring(0, 500);
                     }
-                    UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                    UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
                 }
 
             }
@@ -549,7 +549,7 @@ namespace LorlaZa.MODEL.DA
             {
                 string NowDateSTR;
                 NowDateSTR = m_CommonDA.MiladiToShamsi(DateTime.Now);
-                DateTime? _NowDate = m_CommonDA.ShamsiToMiladi(NowDateSTR);
+                DateTime _NowDate = m_CommonDA.ShamsiToMiladi(NowDateSTR);
                 String _NowTime = m_CommonDA.CurrentTimeLong();
                 string strreturn = "";
                 string[] NumberList = new string[myList.Count];
@@ -595,7 +595,7 @@ namespace LorlaZa.MODEL.DA
                                     LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.SuccessAudit);
 
 
-                                    UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                                    UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
                                 }
                                 else
                                 {
@@ -608,7 +608,7 @@ namespace LorlaZa.MODEL.DA
                                     LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.Error);
 
 
-                                    UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                                    UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
                                 }
                                 continue;
                             case 1:
@@ -652,7 +652,7 @@ namespace LorlaZa.MODEL.DA
                         strreturn = "پیامک ارسال نشد . " + strreturn;
                         LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.Error);
 
-                        UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                        UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
 
                     }
                     catch (Exception ex)
@@ -664,7 +664,7 @@ namespace LorlaZa.MODEL.DA
                         }
                         LorlaZa.WriteEventToMyLog(LorlaZa.MySource, strreturn, EventLogEntryType.FailureAudit);
 
-                        UpdateSendDateTimeOfSMS(myList[k].SMSID, (DateTime)_NowDate, _NowTime, strreturn, true);
+                        UpdateSendDateTimeOfSMS(myList[k].SMSID, _NowDate, _NowTime, strreturn, true);
                     }
 
                 }
