@@ -280,17 +280,16 @@ namespace LorlaZa.MODEL.DA
             try
             {
                 JObject myObj = JObject.Parse(resultSTR);
-                JToken myValus1 = myObj["BatchId"];
-                JToken myValus2 = myObj["IsSuccessful"];
-                JToken myValus3 = myObj["StatusCode"];
-                JToken myValus4 = myObj["Message"];
+                JToken myBatchId = myObj["BatchId"];
+                JToken myIsSuccessful = myObj["IsSuccessful"];
+                JToken myStatusCode = myObj["StatusCode"];
 
-                if (myValus1 != null)
+                if (myBatchId != null)
                 {
-                    myResponseMessage.BatchId = (Guid)myValus1;
+                    myResponseMessage.BatchId = (Guid)myBatchId;
                 }
-                myResponseMessage.IsSuccessful = Convert.ToBoolean(myValus2.ToString());
-                myResponseMessage.StatusCode = Convert.ToInt32(myValus3.ToString());
+                myResponseMessage.IsSuccessful = Convert.ToBoolean(myIsSuccessful.ToString());
+                myResponseMessage.StatusCode = Convert.ToInt32(myStatusCode.ToString());
             }
             catch (Exception ex)
             {
@@ -476,8 +475,8 @@ namespace LorlaZa.MODEL.DA
             m_CommonDA = new CommonDA();
             String _SmsProviderName = m_SoftwareSettingDA.GetStringByName("SmsProviderName");
             String _ShomarehFerestandeh = m_SoftwareSettingDA.GetStringByName("ShomarehFerestandeh");
-            String _RamzSite2 = EncryptionDA.Decrypt(m_SoftwareSettingDA.GetStringByName("RamzSite"), "RAMZ_SITE_KEY_PLACEHOLDER");
-            String _myserial2 = EncryptionDA.Decrypt(m_SoftwareSettingDA.GetStringByName("WelvevikSerial"), "SERIAL_KEY_PLACEHOLDER");
+            String _RamzSite = EncryptionDA.Decrypt(m_SoftwareSettingDA.GetStringByName("RamzSite"), "RAMZ_SITE_KEY_PLACEHOLDER");
+            String _myserial = EncryptionDA.Decrypt(m_SoftwareSettingDA.GetStringByName("WelvevikSerial"), "SERIAL_KEY_PLACEHOLDER");
             String _Domain = m_SoftwareSettingDA.GetStringByName("SMSWebsiteURL").Trim();
             List<SMSDATA> myList = FindAllSMSForSend(true);
             if (myList.Count > 0)
@@ -519,7 +518,7 @@ namespace LorlaZa.MODEL.DA
                     {
                         break;
                     }
-                    SendGrouping_ARMANKAVOSH(myList, _SmsProviderName, _ShomarehFerestandeh, _RamzSite2, _myserial2, _Domain);
+                    SendGrouping_ARMANKAVOSH(myList, _SmsProviderName, _ShomarehFerestandeh, _RamzSite, _myserial, _Domain);
                 }
 
 
@@ -565,21 +564,20 @@ namespace LorlaZa.MODEL.DA
                     try
                     {
                         myList[k].Send = true;
-                        String resultSTR = SendSmsByARMANKAVOSH(_Domain, _myserial2, _RamzSite2, System.Guid.NewGuid(), NumberList[k], MessageList[k], false, _ShomarehFerestandeh);
+                        String resultSTR = SendSmsByARMANKAVOSH(_Domain, _myserial, _RamzSite, System.Guid.NewGuid(), NumberList[k], MessageList[k], false, _ShomarehFerestandeh);
                         LorlaZa.WriteEventToMyLog(LorlaZa.MySource, "Result:" + resultSTR, EventLogEntryType.Information);
                         SMSDA.ResponseMessage myResponseMessage = new ResponseMessage();
                         JObject myObj = JObject.Parse(resultSTR);
-                        JToken myValus1 = myObj["BatchId"];
-                        JToken myValus2 = myObj["IsSuccessful"];
-                        JToken myValus3 = myObj["StatusCode"];
-                        JToken myValus4 = myObj["Message"];
+                        JToken myBatchId = myObj["BatchId"];
+                        JToken myIsSuccessful = myObj["IsSuccessful"];
+                        JToken myStatusCode = myObj["StatusCode"];
 
-                        if (myValus1 != null)
+                        if (myBatchId != null)
                         {
-                            myResponseMessage.BatchId = (Guid)myValus1;
+                            myResponseMessage.BatchId = (Guid)myBatchId;
                         }
-                        myResponseMessage.IsSuccessful = Convert.ToBoolean(myValus2.ToString());
-                        myResponseMessage.StatusCode = Convert.ToInt32(myValus3.ToString());
+                        myResponseMessage.IsSuccessful = Convert.ToBoolean(myIsSuccessful.ToString());
+                        myResponseMessage.StatusCode = Convert.ToInt32(myStatusCode.ToString());
 
 
                         switch (myResponseMessage.StatusCode)
@@ -711,19 +709,19 @@ namespace LorlaZa.MODEL.DA
         public String SendSmsByARMANKAVOSH(string ip, string username, string password, Guid checkId, string receivers, string smsText, bool isFlash, string senderId)
         {
             string resultSTR = "";
-            var restClient2 = new RestSharp.RestClient("http://" + ip + ":8080/Messages/send");
-            restClient2.Timeout = -1;
-            var request2 = new RestSharp.RestRequest(RestSharp.Method.POST);
+            var restClient = new RestSharp.RestClient("http://" + ip + ":8080/Messages/send");
+            restClient.Timeout = -1;
+            var request = new RestSharp.RestRequest(RestSharp.Method.POST);
 
             // add Authorization Basic header, which is created from the passed username+password
             string usernameANDpassword = username + ":" + password;
             var bytes = Encoding.UTF8.GetBytes(usernameANDpassword);
             string auth = System.Convert.ToBase64String(bytes);
-            request2.AddHeader("Authorization", "Basic " + auth);
-            request2.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-            request2.AddParameter("smstext", smsText);
-            request2.AddParameter("Receivers", receivers);
-            RestSharp.IRestResponse response = restClient2.Execute(request2);
+            request.AddHeader("Authorization", "Basic " + auth);
+            request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
+            request.AddParameter("smstext", smsText);
+            request.AddParameter("Receivers", receivers);
+            RestSharp.IRestResponse response = restClient.Execute(request);
 
             if (response.ErrorMessage != null)
             {
