@@ -87,11 +87,11 @@ namespace LorlaZa.MODEL.DA
                                 }
                                 if (!dr.IsDBNull(number))
                                 {
-                                    mySMS.Number = Convert.ToString(dr[number].ToString());
+                                    mySMS.Number = dr[number].ToString();
                                 }
                                 if (!dr.IsDBNull(message))
                                 {
-                                    mySMS.Message = Convert.ToString(dr[message].ToString());
+                                    mySMS.Message = dr[message].ToString();
                                 }
                                 if (!dr.IsDBNull(groupSending))
                                 {
@@ -147,11 +147,11 @@ namespace LorlaZa.MODEL.DA
                                 }
                                 if (!dr.IsDBNull(number))
                                 {
-                                    mySMS.Number = Convert.ToString(dr[number].ToString());
+                                    mySMS.Number = dr[number].ToString();
                                 }
                                 if (!dr.IsDBNull(message))
                                 {
-                                    mySMS.Message = Convert.ToString(dr[message].ToString());
+                                    mySMS.Message = dr[message].ToString();
                                 }
                                 if (!dr.IsDBNull(groupSending))
                                 {
@@ -404,8 +404,7 @@ namespace LorlaZa.MODEL.DA
         {
 
             m_CommonDA = new CommonDA();
-            List<SMSDATA> myList = new List<SMSDATA>();
-            myList = FindAllSMSForSend(true);
+            List<SMSDATA> myList = FindAllSMSForSend(true);
             if (myList.Count == 0)
             {
                 myList = FindAllSMSForSend(false);
