@@ -63,16 +63,16 @@ namespace LorlaZa.MODEL.DA
                     myZeroNumber = myZeroNumber.Substring(0, myZeroNumber.Length - 1);
             }
             if (myNumber == 0) return "0";
-            bool myBool = false;
+            bool myHasPoint = false;
             for (int i = 0; i < myZeroNumber.Length; i++)
             {
                 if (myZeroNumber.Substring(i, 1) == "." || myZeroNumber.Substring(i, 1) == "/")
                 {
-                    myBool = true;
+                    myHasPoint = true;
                     break;
                 }
             }
-            if (myBool == true)
+            if (myHasPoint == true)
             {
                 for (int i = myZeroNumber.Length; i > 0; i--)
                 {
