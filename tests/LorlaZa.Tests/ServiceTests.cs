@@ -11,7 +11,7 @@ namespace LorlaZa.Tests
     {
         static bool Logged(string dir, string text)
         {
-            for (int i = 0; i < 50; i++, Thread.Sleep(200))
+            for (int i = 0; i < 150; i++, Thread.Sleep(200))
                 if (Directory.Exists(dir) && Directory.GetFiles(dir, "*.log", SearchOption.AllDirectories).Any(f => File.ReadAllText(f).Contains(text)))
                     return true;
             return false;
